@@ -404,7 +404,7 @@ namespace BrateRio
                 }
 
 
-                if (SerialBuff.Count > 20)
+                if (SerialBuff.Count > 20 || (SerialBuff.Count > 0 && SerialBuff.Count > Readbite[0])) // 처리 안 된 완전한 응답은 버림
                     SerialBuff.Clear();
             }
             catch (Exception ex)
