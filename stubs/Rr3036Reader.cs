@@ -109,7 +109,7 @@ namespace Stubs
             return Frame(Fail);
         }
 
-        private static byte[] Frame(params byte[] data)
+        public static byte[] Frame(params byte[] data)
         {
             byte[] frame = new byte[data.Length + 4];
             frame[0] = (byte)(data.Length + 3);

@@ -83,10 +83,7 @@ namespace BrateRio.Tests
                 string uid = BitConverter.ToString(card.Uid).Replace("-", "");
 
                 // a reply of a status that the driver does not know, left on the line before the job
-                byte[] stray = { 0x04, 0x00, 0x0B, 0, 0 };
-                int crc = Rr3036Reader.Crc(stray, 3);
-                stray[3] = (byte)(crc & 0xFF);
-                stray[4] = (byte)(crc >> 8);
+                byte[] stray = Rr3036Reader.Frame(0x0B);
                 using (FileStream line = new FileStream(kiosk.RfLine.DevicePort, FileMode.Open, FileAccess.Write, FileShare.ReadWrite, 1))
                 {
                     line.Write(stray, 0, stray.Length);
