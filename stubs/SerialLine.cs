@@ -48,7 +48,7 @@ namespace Stubs
         // Takes every whole frame from the front of pending and answers it.
         protected abstract void Receive(List<byte> pending);
 
-        protected void Send(byte[] frame)
+        public void Send(byte[] frame)
         {
             lock (output)
             {

@@ -13,7 +13,7 @@ namespace BrateRio.Tests
     {
         private readonly string folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
         private readonly SerialLine plcLine;
-        public readonly SerialLine RfLine;
+        private readonly SerialLine rfLine;
         public readonly KioskPlc Plc;
         public readonly Rr3036Reader Reader;
         public readonly ETRF Etrf = new ETRF();
@@ -22,13 +22,13 @@ namespace BrateRio.Tests
         {
             Directory.CreateDirectory(folder);
             plcLine = new SerialLine(Path.Combine(folder, "plc"));
-            RfLine = new SerialLine(Path.Combine(folder, "rf"));
+            rfLine = new SerialLine(Path.Combine(folder, "rf"));
             Plc = new KioskPlc(plcLine.DevicePort, 1);
             if (readerOn)
             {
-                Reader = new Rr3036Reader(RfLine.DevicePort, new Card());
+                Reader = new Rr3036Reader(rfLine.DevicePort, new Card());
             }
-            Etrf.InitValue(plcLine.Port, RfLine.Port);
+            Etrf.InitValue(plcLine.Port, rfLine.Port);
             SerialEvents.Watch(Etrf);
         }
 
@@ -36,7 +36,7 @@ namespace BrateRio.Tests
         {
             Etrf.ClosePort();
             plcLine.Dispose();
-            RfLine.Dispose();
+            rfLine.Dispose();
             Directory.Delete(folder, true);
         }
     }
@@ -83,11 +83,7 @@ namespace BrateRio.Tests
                 string uid = BitConverter.ToString(card.Uid).Replace("-", "");
 
                 // a reply of a status that the driver does not know, left on the line before the job
-                byte[] stray = Rr3036Reader.Frame(0x0B);
-                using (FileStream line = new FileStream(kiosk.RfLine.DevicePort, FileMode.Open, FileAccess.Write, FileShare.ReadWrite, 1))
-                {
-                    line.Write(stray, 0, stray.Length);
-                }
+                kiosk.Reader.Send(Rr3036Reader.Frame(0x0B));
                 Thread.Sleep(500);
 
                 Assert.Equal("1," + uid + ",0", kiosk.Etrf.PrintCmd("Seoul-Busan", "2026-12-13", "Seat-12A", WbText, true));
